@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using PigViewAnalytics.Core.Processing.SignalProcessing;
+using static PigViewAnalytics.Core.Processing.SignalProcessing;
 
 namespace PigViewAnalytics.Core.Analysis;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using PigViewAnalytics.Core.Processing.SignalProcessing;
+using static PigViewAnalytics.Core.Processing.SignalProcessing;
 using PigViewAnalytics.Core.Storage;
 
 namespace PigViewAnalytics.Core.Analysis

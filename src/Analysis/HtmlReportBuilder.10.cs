@@ -1,8 +1,6 @@
 using System.Security;
 using System.Text;
-using PigViewAnalytics.Core.Configuration;
 using PigViewAnalytics.Core.Models;
-using PigViewAnalytics.Core.Rules;
 
 namespace PigViewAnalytics.Core.Analysis;
 

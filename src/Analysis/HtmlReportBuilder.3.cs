@@ -1,9 +1,5 @@
 using System.Net;
 using System.Text;
-using PigViewData.Models;
-using PigViewData.Services;
-using UBblastTools.Models;
-using UBblastTools.Services;
 
 namespace PigViewAnalytics.Core.Analysis;
 
@@ -37,7 +33,7 @@ public partial class HtmlReportBuilder
         var vibrationEvents = reportData.VibrationEvents?.Where(v => !v.IsDismissed).ToList() ?? new();
         // Only the Shock and HighShock types feed the Notable Features and Events card. Other
         // vibration types still show in the Vibrational Profile subsection.
-        var shockEvents = vibrationEvents.Where(v => v.EventType == VibrationEventType.Shock || v.EventType == VibrationEventType.HighShock).ToList();
+        var shockEvents = vibrationEvents.Where(v => v.EventType == VibrationEventType.ShockEvent || v.EventType == VibrationEventType.HighShock).ToList();
         // A null PipelineSections is treated like a run with no sections. That hides the pressure
         // and temperature figures, the vibration charts and the "Normal Vibrational Profile" note.
         var pipelineSections = reportData.PipelineSections ?? new();
@@ -701,7 +697,7 @@ public partial class HtmlReportBuilder
                 var icon = evt.EventType switch
                 {
                     VibrationEventType.HighShock => "🛑",
-                    VibrationEventType.Shock => "⚠️",
+                    VibrationEventType.ShockEvent => "⚠️",
                     _ => "⚡"
                 };
                 // The label and the icon or colour are chosen by separate switches over the event
@@ -716,7 +712,7 @@ public partial class HtmlReportBuilder
                 var color = evt.EventType switch
                 {
                     VibrationEventType.HighShock => "#C62828",
-                    VibrationEventType.Shock => "#E65100",
+                    VibrationEventType.ShockEvent => "#E65100",
                     _ => "#1976D2"
                 };
                 var rowBg = evt.EventType == VibrationEventType.HighShock ? "background: #FFEBEE;" : "";

@@ -1,6 +1,5 @@
 using System.Text;
 using PigViewAnalytics.Core.Processing;
-using PigViewAnalytics.Core.Analysis.Utilities;
 
 namespace PigViewAnalytics.Core.Analysis;
 

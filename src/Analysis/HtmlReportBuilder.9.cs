@@ -2,7 +2,6 @@ using System.Web;
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
-using PigViewAnalytics.Core.Data;
 using PigViewAnalytics.Core.Models;
 
 namespace PigViewAnalytics.Core.Analysis;
@@ -313,7 +312,7 @@ public partial class HtmlReportBuilder
         // Shock and HighShock share one table. Events of any other type than these and
         // ElevatedVibration appear in neither table, but they still count toward the empty check
         // below.
-        var shockEvents = events.Where(e => e.EventType == VibrationEventType.Shock || e.EventType == VibrationEventType.HighShock).ToList();
+        var shockEvents = events.Where(e => e.EventType == VibrationEventType.ShockEvent || e.EventType == VibrationEventType.HighShock).ToList();
         var elevatedZones = events.Where(e => e.EventType == VibrationEventType.ElevatedVibration).ToList();
         var jointLengthFt = reportData.SpeedProfile?.JointLengthFeet;
 

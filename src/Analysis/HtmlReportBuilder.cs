@@ -311,8 +311,8 @@ public partial class HtmlReportBuilder
         // Null feature or event lists are treated as empty so the counts below do not throw.
         var notableFeatures = reportData.NotableFeatures?.Where(f => !f.IsDismissed).ToList() ?? new List<NotableFeature>();
         var vibrationEvents = reportData.VibrationEvents?.Where(v => !v.IsDismissed).ToList() ?? new List<VibrationEvent>();
-        // Count shocks: Spike and HighShock events
-        var shockCount = vibrationEvents.Count(v => v.EventType is VibrationEventType.Spike or VibrationEventType.HighShock);
+        // Count shocks: ShockEvent and HighShock events
+        var shockCount = vibrationEvents.Count(v => v.EventType is VibrationEventType.ShockEvent or VibrationEventType.HighShock);
         // Count rough sections for vibrational analysis
         var roughSectionCount = reportData.PipelineSections?.Count(s => s.IsRoughSection) ?? 0;
         

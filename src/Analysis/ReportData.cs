@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using PigViewAnalytics.Core.Data;
 using PigViewAnalytics.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
-using PigViewAnalytics.Core.Data;
 using PigViewAnalytics.Core.Models;
 using PigViewAnalytics.Core.Services;
 

@@ -245,7 +245,7 @@ public class ReportGenerator
 
             // Determine sensor availability, then median pressure and temperature from pipeline sections
             var availableSensors = storage.GetAllSensorFilesInProject()
-                .Select(s => s.sensorType)
+                .Select(s => s.SensorType)
                 .ToHashSet();
 
             // Track which sensor types have data available

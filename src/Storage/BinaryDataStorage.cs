@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using PigViewAnalytics.Core.Models;
-using PigViewAnalytics.Core.Streaming;
 
 namespace PigViewAnalytics.Core.Storage;
 
