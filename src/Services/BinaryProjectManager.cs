@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using PigViewAnalytics.Core.Analysis;
 using PigViewAnalytics.Core.Models;
 using PigViewAnalytics.Core.Parsers;
 using PigViewAnalytics.Core.Storage;
@@ -304,6 +305,8 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             _currentProject.DataDirectory = Path.Combine(_currentProject.ProjectDirectory, "data");
         }
 
+        _currentProject.FilePath = projectFilePath;
+
         // Initialize binary storage for existing project
         var storageLogger = _serviceProvider.GetService<ILogger<BinaryDataStorage>>()
             ?? new FakeLogger<BinaryDataStorage>();
@@ -460,6 +463,13 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
         int processedFileCount = 0;
 
         _logger.LogInformation("=== STARTING SEQUENTIAL FILE PROCESSING ===");
+
+        // Channels derived by an earlier analysis no longer cover the data once files are added;
+        // the next analysis rebuilds them.
+        new GyroFilterProcessor(_serviceProvider.GetService<ILogger<GyroFilterProcessor>>() ?? new FakeLogger<GyroFilterProcessor>())
+            .DeleteFilteredGyroFiles(_currentProject.DataDirectory);
+        new AccelHighPassProcessor(_serviceProvider.GetService<ILogger<AccelHighPassProcessor>>() ?? new FakeLogger<AccelHighPassProcessor>())
+            .DeleteHighPassAccelFiles(_currentProject.DataDirectory);
         
         foreach (var filePath in sortedFilePaths)
         {
@@ -585,6 +595,10 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             _logger.LogInformation("Total packets: {TotalPackets:N0}", totalPacketsProcessed);
             _logger.LogInformation("Time range: {StartTime} to {EndTime}", overallStartTime.Value, overallEndTime.Value);
             _logger.LogInformation("Total duration: {Duration}", overallDuration);
+
+            // The import ends by writing data/metadata.json (kept as it is when it exists), which trim reads
+            await _streamingProcessor.CreateProjectMetadataAsync(_binaryStorage, addedFiles.First(f => f.IsLoaded).Header,
+                _currentProject.Name, overallStartTime.Value, overallEndTime.Value).ConfigureAwait(false);
 
             // Save updated project metadata
             _currentProject.LastModified = DateTime.Now;
@@ -945,16 +959,16 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             // Extract sample rates from first available file metadata (or use defaults)
             double highRate = 1000.0;
             double mediumRate = 100.0;
-            // Sample rates, times and sample count come from one entry of ProcessedMetadata, the
-            // first in dictionary order, not from a total across files. With no processed files,
-            // the rates fall back to 1000 Hz and 100 Hz, and the times fall back to
-            // DateTime.MinValue.
+            // Sample rates come from the first entry of ProcessedMetadata, the times and sample
+            // count from all files together. With no processed files, the rates fall back to
+            // 1000 Hz and 100 Hz, and the times fall back to DateTime.MinValue.
             var firstFile = _currentProject.ProcessedMetadata?.FirstOrDefault().Value;
+            var allFiles = _currentProject.ProcessedMetadata?.Values.ToList() ?? new List<ProcessedFileMetadata>();
             if (firstFile?.Header != null)
             {
                 var header = firstFile.Header;
-                highRate = header.HighRate;
-                mediumRate = header.MediumRate;
+                highRate = header.HighRate / 1000.0;
+                mediumRate = header.MediumRate / 1000.0;
                 _logger.LogInformation("Using sample rates from header: High={HighRate}Hz, Medium={MediumRate}Hz", highRate, mediumRate);
             }
 
@@ -962,12 +976,12 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             var metadata = new ProjectMetadata
             {
                 ProjectName = _currentProject.Name,
-                StartTime = firstFile?.StartTime ?? DateTime.MinValue,
-                EndTime = firstFile?.EndTime ?? DateTime.MinValue,
+                StartTime = allFiles.Count > 0 ? allFiles.Min(f => f.StartTime) : DateTime.MinValue,
+                EndTime = allFiles.Count > 0 ? allFiles.Max(f => f.EndTime) : DateTime.MinValue,
                 Sensors = sensorTypes,
                 HighSampleRate = highRate,
                 MediumSampleRate = mediumRate,
-                TotalSamples = firstFile?.TotalSamples ?? 0,
+                TotalSamples = allFiles.Sum(f => f.TotalSamples),
                 Version = 1,
                 SensorUnits = _currentProject.UnitConfigurations ?? new Dictionary<SensorType, UnitConfiguration>()
             };
@@ -1155,6 +1169,9 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             case SensorType.GyroscopeXFiltered: return "gyro_x_filtered.bin";
             case SensorType.GyroscopeYFiltered: return "gyro_y_filtered.bin";
             case SensorType.GyroscopeZFiltered: return "gyro_z_filtered.bin";
+            case SensorType.AccelerometerXHighPass: return "accel_x_highpass.bin";
+            case SensorType.AccelerometerYHighPass: return "accel_y_highpass.bin";
+            case SensorType.AccelerometerZHighPass: return "accel_z_highpass.bin";
             case SensorType.PigSpeed: return "speed.bin";
             case SensorType.PigSpeedSmoothed: return "speed_smoothed.bin";
             // Unlisted types fall back to the lower-cased enum name. Renaming an enum member

@@ -416,13 +416,16 @@ public class BinaryDataStorage
             // Return all data if it's small enough
             var timestamps = new long[totalSamples];
             var values = new float[totalSamples];
+            // Medium- and low-rate sample i sits at high-rate timestamp i * 4 or i * 40.
+            var timestampStep = Math.Max(1, totalTimestamps / totalSamples);
 
             using (var timestampFs = new FileStream(timestampPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var timestampReader = new BinaryReader(timestampFs))
             {
                 for (int i = 0; i < totalSamples; i++)
                 {
-                    timestamps[i] = timestampReader.ReadInt64();
+                    timestampFs.Seek((long)i * timestampStep * 8, SeekOrigin.Begin);
+                    timestamps[i] = timestampReader.ReadInt64() + TimeCorrectionOffsetTicks;
                 }
             }
 
@@ -1240,6 +1243,9 @@ public class BinaryDataStorage
         long startIndex, long endIndex, int decimationFactor, int targetPoints,
         bool isMediumRate = false, bool isLowRate = false, long highRateStartIndex = 0)
     {
+        // Only bins that hold samples: a range that could not be widened to targetPoints bins
+        // (near the file's ends) gives fewer points.
+        targetPoints = (int)Math.Min(targetPoints, (endIndex - startIndex) / decimationFactor + 1);
         var timestamps = new long[targetPoints];
         var minValues = new float[targetPoints];
         var maxValues = new float[targetPoints];
@@ -1539,6 +1545,10 @@ public class BinaryDataStorage
 
         progress?.Invoke(0.95);
 
+        // The original range is read before an in-place trim replaces the metadata
+        var originalStartCorrected = ApplyTimeCorrection(_metadata?.StartTime ?? DateTime.MinValue);
+        var originalEndCorrected = ApplyTimeCorrection(_metadata?.EndTime ?? DateTime.MaxValue);
+
         // Create updated metadata file
         var updatedMetadata = new ProjectMetadata
         {
@@ -1596,8 +1606,6 @@ public class BinaryDataStorage
             originalTotalSize, trimmedTotalSize, (1.0 - (double)trimmedTotalSize / originalTotalSize) * 100);
 
         // Calculate corrected timestamps for return value (for UI display)
-        var originalStartCorrected = ApplyTimeCorrection(_metadata?.StartTime ?? DateTime.MinValue);
-        var originalEndCorrected = ApplyTimeCorrection(_metadata?.EndTime ?? DateTime.MaxValue);
         var trimmedStartCorrected = ApplyTimeCorrection(actualStartTime);
         var trimmedEndCorrected = ApplyTimeCorrection(actualEndTime);
 

@@ -348,6 +348,8 @@ namespace PigViewAnalytics.Core.Storage
                 {
                     _logger.LogDebug("Invalid sync word at position {Position}: 0x{SyncWord:X4}, expected 0x{ExpectedSync:X4}", 
                                    startPosition, syncWord, (ushort)0x894A);
+                    // Back to the bad sync word, so that the resync search starts one byte after it.
+                    reader.BaseStream.Position = startPosition;
                     return null; // Invalid packet - DataService expects continuous valid packets
                 }
 
@@ -495,8 +497,8 @@ namespace PigViewAnalytics.Core.Storage
                     }
                     else
                     {
-                        // Not the right sync word, go back to try next position
-                        reader.BaseStream.Position -= 1;
+                        // Not the right sync word, go back to try the next position
+                        reader.BaseStream.Position -= 2;
                     }
                 }
             }
@@ -880,10 +882,12 @@ namespace PigViewAnalytics.Core.Storage
         /// <summary>
         /// Create project metadata from header
         /// </summary>
-        private async Task<ProjectMetadata> CreateProjectMetadataAsync(
+        internal async Task<ProjectMetadata> CreateProjectMetadataAsync(
             BinaryDataStorage storage,
             PigDataFileHeader header,
-            string projectName)
+            string projectName,
+            DateTime startTime,
+            DateTime endTime)
         {
             // Check if metadata already exists
             var existingMetadata = await storage.LoadMetadataAsync().ConfigureAwait(false);
@@ -946,7 +950,8 @@ namespace PigViewAnalytics.Core.Storage
                 Sensors = sensors,
                 HighSampleRate = header.HighRate / 1000.0,
                 MediumSampleRate = header.MediumRate / 1000.0,
-                StartTime = DateTime.UtcNow,
+                StartTime = startTime,
+                EndTime = endTime,
                 ProjectName = projectName,
                 Version = 1,
                 SensorUnits = _unitConfigurations ?? new Dictionary<SensorType, PigViewAnalytics.Core.Models.UnitConfiguration>()

@@ -1,0 +1,3 @@
+using PigViewAnalytics.App;
+
+return await PigViewStart.RunAsync(args, Console.Out);
