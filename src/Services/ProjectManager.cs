@@ -290,6 +290,11 @@ public class ProjectManager : IProjectManager, INotifyPropertyChanged
                     // processed.
                     continue; // Skip this file and continue with others
                 }
+                if (parsedFile.HasErrors)
+                {
+                    errors.Add($"Failed to parse {Path.GetFileName(filePath)}: {string.Join("; ", parsedFile.Errors)}");
+                    continue;
+                }
                 
                 // Clear the data from memory to keep file size minimal in project
                 ClearFileDataFromMemory(parsedFile);

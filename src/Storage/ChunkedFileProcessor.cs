@@ -35,8 +35,8 @@ public class ChunkedFileProcessor
 
         var pigDataFile = await _parser.ParseFileAsync(filePath);
         
-        // A null file and a file with null Data both throw here.
-        if (pigDataFile?.Data == null)
+        // A null file, a file with null Data and a file the parser failed on all throw here.
+        if (pigDataFile?.Data == null || pigDataFile.HasErrors)
         {
             throw new InvalidOperationException($"Failed to parse file: {filePath}");
         }
