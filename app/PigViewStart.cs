@@ -1,12 +1,15 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using PigViewAnalytics.Core.Analysis;
 using PigViewAnalytics.Core.Services;
+using PigViewAnalytics.Core.Settings;
+using PigViewAnalytics.Stubs;
 
 namespace PigViewAnalytics.App;
 
 /// <summary>
 /// The start: creates or loads the project in a folder, imports raw logger files, analyses the
-/// recording and writes the HTML report.
+/// whole recording and writes the HTML report.
 /// Usage: PigViewAnalytics &lt;project folder&gt; [&lt;raw logger file&gt;...]
 /// </summary>
 public static class PigViewStart
@@ -46,19 +49,108 @@ public static class PigViewStart
                 var added = await manager.AddFilesToProjectAsync(files);
                 output.WriteLine($"Imported {added.Count} file(s), {added.Sum(f => f.Data.TotalDataPoints):N0} samples");
             }
+            if (manager.CurrentBinaryProject.ProcessedMetadata.Count == 0)
+            {
+                output.WriteLine("The project holds no imported data.");
+                return 1;
+            }
         }
         catch (Exception ex)
         {
-            output.WriteLine($"Error: {ex.Message.Split('\n')[0]} {ex.Message.Split('\n').Skip(1).FirstOrDefault()}".TrimEnd());
+            output.WriteLine($"Error: {string.Join(" ", ex.Message.Split('\n', StringSplitOptions.RemoveEmptyEntries))}");
             return 1;
         }
 
         var overview = await manager.GetOverviewDataAsync();
-        var project = manager.CurrentBinaryProject!;
+        var project = manager.CurrentBinaryProject;
         var metadata = project.ProcessedMetadata.Values;
-        if (metadata.Count > 0)
-            output.WriteLine($"Recording: {metadata.Min(m => m.StartTime):yyyy-MM-dd HH:mm:ss} to {metadata.Max(m => m.EndTime):yyyy-MM-dd HH:mm:ss} UTC, {project.SourceFiles.Count} source file(s)");
+        output.WriteLine($"Recording: {metadata.Min(m => m.StartTime):yyyy-MM-dd HH:mm:ss} to {metadata.Max(m => m.EndTime):yyyy-MM-dd HH:mm:ss} UTC, {project.SourceFiles.Count} source file(s)");
         output.WriteLine($"Channels: {string.Join(", ", overview.Select(o => $"{o.Key} ({o.Value.Count} points)"))}");
+
+        var (report, export) = await AnalyseAsync(manager, services, output);
+        foreach (var error in report.Errors)
+            output.WriteLine($"Analysis error: {error}");
+        if (!export.Success)
+        {
+            output.WriteLine($"Error: the report was not written: {export.ErrorMessage}");
+            return 1;
+        }
+        output.WriteLine($"Report: {export.ReportPath} ({export.PlotCount} plots, {export.AiSummariesGenerated} AI summaries)");
         return 0;
+    }
+
+    /// <summary>
+    /// Steps 2 to 4 of the start: options from the project's saved settings, the analysis of the
+    /// whole recording, the speed channel, the quality warnings and the report.
+    /// </summary>
+    public static async Task<(ReportData Report, ReportExportResult Export)> AnalyseAsync(
+        BinaryProjectManager manager, IServiceProvider services, TextWriter output)
+    {
+        var project = manager.CurrentBinaryProject!;
+        var storage = manager.GetBinaryDataStorage()!;
+        var (settings, source) = AnalysisConfigPersistence.LoadForProject(project.ProjectDirectory);
+        var wizard = AnalysisWizardSettings.LoadForProject(project.ProjectDirectory) ?? new AnalysisWizardSettings();
+        output.WriteLine($"Analysis settings: {source}");
+        var options = BuildOptions(project, settings, wizard);
+        if (AppSettingsPersistence.Load().EnableAISummariesByDefault)
+        {
+            options.IncludeAISummaries = true;
+            options.LlmClient = new LlmServiceStandIn();
+        }
+
+        var offset = TimeSpan.FromTicks(storage.TimeCorrectionOffsetTicks);
+        var start = project.ProcessedMetadata.Values.Min(m => m.StartTime) + offset;
+        var end = project.ProcessedMetadata.Values.Max(m => m.EndTime).AddSeconds(1) + offset;
+        var generator = new ReportGenerator(
+            services.GetRequiredService<ILogger<ReportGenerator>>(), services.GetRequiredService<ILogger<StoppageDetector>>(),
+            services.GetRequiredService<ILogger<GyroFilterProcessor>>(), services.GetRequiredService<ILogger<AccelHighPassProcessor>>(),
+            services.GetRequiredService<ILogger<BendDetector>>(), services.GetRequiredService<ILogger<WeldDetector>>(),
+            new StoppageDetectionConfig { SpikeThreshold = settings.SpikeThreshold, MinimumDurationSeconds = settings.MinimumDurationSeconds });
+        var report = await generator.GenerateReportAsync(storage, project.Name, start, end, ReportTier.Standard, options);
+        report.RunId = RunIdGenerator.Generate(project.ProjectDirectory, start, end);
+
+        if (report.SpeedProfile != null)
+            await new SpeedProfileWriter(services.GetRequiredService<ILogger<SpeedProfileWriter>>())
+                .WriteSpeedBinAsync(project.DataDirectory, report.SpeedProfile, report.WeldDetectionResult.Welds, null, report.Stoppages, storage.TimeCorrectionOffsetTicks);
+
+        var shocks = report.VibrationEvents.Where(v => v.EventType is VibrationEventType.ShockEvent or VibrationEventType.HighShock).ToList();
+        var quality = ResultsQualityAssessor.Assess(report.BendCount, report.WeldCount, shocks.Count,
+            shocks.Count(v => v.EventType == VibrationEventType.HighShock), (end - start).TotalHours,
+            shocks.Count > 0 ? shocks.Average(v => v.RawPeakMagnitude > 0 ? v.RawPeakMagnitude : v.PeakMagnitude) : null,
+            report.WeldDetectionResult?.Quality?.IntervalCV, settings.MaxShockEvents, settings.MaxVibrationZones, settings,
+            wizard.ExpectedSpeedMph, report.SpeedProfile?.AverageSpeedMph);
+        foreach (var warning in quality.Warnings)
+            output.WriteLine($"Quality {warning.Severity}: {warning.Title}. {warning.Message}");
+
+        var stoppages = report.Stoppages.GroupBy(s => s.Classification).Select(g => $"{g.Count()} {g.Key}");
+        output.WriteLine($"Stoppages: {report.StoppageCount} ({string.Join(", ", stoppages)}); bends: {report.BendCount}; welds: {report.WeldCount}; " +
+            $"vibration events: {report.VibrationEventCount}; sections: {report.PipelineSectionCount}; notable features: {report.NotableFeatureCount}");
+
+        var export = await new ReportExportService(new StoragePlotRenderer(storage)).ExportReportAsync(report, options);
+        return (report, export);
+    }
+
+    /// <summary>
+    /// Report options from the project's analysis and wizard settings, with the detector
+    /// configurations patched from the analysis settings.
+    /// </summary>
+    public static ReportExportOptions BuildOptions(BinaryProject project, AnalysisConfigSettings settings, AnalysisWizardSettings wizard)
+    {
+        var options = new ReportExportOptions
+        {
+            OutputDirectory = Path.Combine(project.ProjectDirectory, "Reports"),
+            ProjectName = project.Name,
+            IncludeBendAnalysis = settings.IncludeBendAnalysis,
+            IncludeWeldAnalysis = settings.IncludeWeldAnalysis,
+            EnableAutoTuning = settings.EnableAutoTuning,
+            BendDetectionConfig = new BendDetectionConfig(),
+            WeldDetectionConfig = new WeldDetectionConfig(),
+            GaugePlateStatus = wizard.GaugePlateStatus,
+            PipelineDiameterInches = wizard.PipelineDiameterInches,
+            PipelineLengthMiles = wizard.PipelineLengthMiles,
+            EstimatedPigSpeedMps = wizard.ExpectedSpeedMph * 0.44704
+        };
+        AnalysisAutoTuner.PatchExportOptions(options, settings);
+        return options;
     }
 }

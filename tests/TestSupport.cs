@@ -10,6 +10,21 @@ namespace PigViewAnalytics.Tests;
 /// </summary>
 internal static class TestSupport
 {
+    /// <summary>
+    /// The user data folders (global settings, presets, calibrations) point into a temp folder
+    /// for the whole test run.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTempUserFolders()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "pigview-tests", "user-" + Guid.NewGuid().ToString("N"));
+        foreach (var (variable, folder) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config") })
+        {
+            Directory.CreateDirectory(Path.Combine(home, folder));
+            Environment.SetEnvironmentVariable(variable, Path.Combine(home, folder));
+        }
+    }
+
     /// <summary>First packet of every generated run (the generator's default start, UTC).</summary>
     public static readonly DateTime RunStart = new(2024, 5, 1, 8, 0, 0);
 

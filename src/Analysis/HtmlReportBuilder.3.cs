@@ -329,7 +329,7 @@ public partial class HtmlReportBuilder
                     sb.AppendLine($@"                            <td style=""padding: 4px 8px; color: #1976D2;"">{distStr}</td>");
                     // The anchor must match the id that Appendix A gives each stoppage, which is
                     // built from StoppageNumber. Renumbering on one side breaks the link.
-                    sb.AppendLine($@"                            <td style=""padding: 4px 0; color: {severityColor};""><a href=""#stoppage-{stop.StoppageNumber}"" style=""color: {severityColor}; text-decoration: none;"">{severityIcon} #{stop.StoppageNumber} - {FormatDuration(stop.Duration)}</a></td>");
+                    sb.AppendLine($@"                            <td style=""padding: 4px 0; color: {severityColor};""><a href=""#stoppage-detail-{stop.StoppageNumber}"" style=""color: {severityColor}; text-decoration: none;"">{severityIcon} #{stop.StoppageNumber} - {FormatDuration(stop.Duration)}</a></td>");
                     sb.AppendLine($@"                        </tr>");
                 }
                 sb.AppendLine($@"                    </table>");

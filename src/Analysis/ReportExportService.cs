@@ -778,7 +778,7 @@ namespace PigViewAnalytics.Core.Analysis
                         // service as null.
                         foreach (var stoppage in largestStoppages)
                         {
-                            var stoppageAccelPath = Path.Combine(plotsDir, $"stoppage_{stoppage.Id}_accel.jpg");
+                            var stoppageAccelPath = Path.Combine(plotsDir, $"stoppage_{stoppage.StoppageNumber:D3}_accel.jpg");
                             if (File.Exists(stoppageAccelPath))
                             {
                                 var plot = await File.ReadAllBytesAsync(stoppageAccelPath, cancellationToken);
@@ -791,12 +791,11 @@ namespace PigViewAnalytics.Core.Analysis
                             .OrderByDescending(v => v.RawPeakMagnitude > 0 ? v.RawPeakMagnitude : v.PeakMagnitude)
                             .Take(3);
 
-                        // The vibration file name here uses EventNumber. Step 6 numbers its files
-                        // by position in the sorted lists, so an image is attached only when the
-                        // two happen to match on disk.
+                        // Step 6 numbers the shock files by position in its start-time-sorted list
+                        // of plotted shocks; a shock that was not plotted has no file.
                         foreach (var evt in topVibrationEvents)
                         {
-                            var vibPath = Path.Combine(plotsDir, $"vibration_{evt.EventNumber:D3}_accel.jpg");
+                            var vibPath = Path.Combine(plotsDir, $"shock_{shockEventsToPlot.IndexOf(evt) + 1:D3}_accel.jpg");
                             if (File.Exists(vibPath))
                             {
                                 var plot = await File.ReadAllBytesAsync(vibPath, cancellationToken);

@@ -198,13 +198,14 @@ public class ReportGenerator
                 var weldDetector = new WeldDetector(_weldDetectorLogger, options.WeldDetectionConfig);
 
                 Console.WriteLine($"[REPORT-GEN] Running weld detection...");
-                // Stoppages are passed in so the weld detector can take them into account. This
-                // needs stoppage detection to have run first.
+                // Stoppages and bends are passed in so the weld detector can take them into
+                // account. This needs stoppage and bend detection to have run first.
                 report.WeldDetectionResult = await weldDetector.DetectWeldsAsync(
                     storage,
                     startTime,
                     endTime,
-                    report.Stoppages);
+                    report.Stoppages,
+                    report.Bends);
 
                 Console.WriteLine($"[REPORT-GEN] Weld detection complete. Found {report.WeldCount} welds");
                 Console.WriteLine($"[REPORT-GEN] Vibration zones detected: {report.VibrationEventCount}");

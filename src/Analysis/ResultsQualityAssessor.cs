@@ -397,9 +397,9 @@ public static class ResultsQualityAssessor
         if (expected <= 0 || detected <= 0)
             return;
 
-        // Example: expected 2.0 mph and detected 7.0 mph gives 3.5, above 3.0, so missed welds are
-        // assumed; detected 0.5 mph gives 0.25, below 0.33, so false welds are assumed. Ratios
-        // from 0.33 to 3.0 inclusive raise nothing.
+        // Speed is joint length over weld interval. Example: expected 2.0 mph and detected 7.0 mph
+        // gives 3.5, above 3.0, so false welds are assumed; detected 0.5 mph gives 0.25, below
+        // 0.33, so missed welds are assumed. Ratios from 0.33 to 3.0 inclusive raise nothing.
         double ratio = detected / expected;
 
         if (ratio > 3.0)
@@ -410,21 +410,8 @@ public static class ResultsQualityAssessor
                 Severity = QualityWarningSeverity.Warning,
                 Title = "Detected Speed Much Higher Than Expected",
                 Message = $"Expected pig speed was ~{expected:F1} mph but the average detected speed is {detected:F1} mph " +
-                         $"({ratio:F1}× higher). This suggests the weld detector is missing many real welds, " +
-                         $"causing inflated inter-weld distances and speed estimates.",
-                Suggestions = BuildSparseWeldSuggestions(config),
-            });
-        }
-        else if (ratio < 0.33)
-        {
-            result.Warnings.Add(new QualityWarning
-            {
-                Category = QualityWarningCategory.SpeedProfile,
-                Severity = QualityWarningSeverity.Warning,
-                Title = "Detected Speed Much Lower Than Expected",
-                Message = $"Expected pig speed was ~{expected:F1} mph but the average detected speed is {detected:F1} mph " +
-                         $"({1.0 / ratio:F1}× lower). This suggests many false weld detections between real welds, " +
-                         $"producing artificially short inter-weld distances.",
+                         $"({ratio:F1}× higher). This suggests many false weld detections between real welds, " +
+                         $"producing artificially short weld intervals and inflated speed estimates.",
                 Suggestions = new List<ParameterSuggestion>
                 {
                     new()
@@ -449,6 +436,19 @@ public static class ResultsQualityAssessor
                         ConfigSection = "Weld Detection",
                     },
                 },
+            });
+        }
+        else if (ratio < 0.33)
+        {
+            result.Warnings.Add(new QualityWarning
+            {
+                Category = QualityWarningCategory.SpeedProfile,
+                Severity = QualityWarningSeverity.Warning,
+                Title = "Detected Speed Much Lower Than Expected",
+                Message = $"Expected pig speed was ~{expected:F1} mph but the average detected speed is {detected:F1} mph " +
+                         $"({1.0 / ratio:F1}× lower). This suggests the weld detector is missing many real welds, " +
+                         $"causing long weld intervals and low speed estimates.",
+                Suggestions = BuildSparseWeldSuggestions(config),
             });
         }
     }

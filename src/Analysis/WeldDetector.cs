@@ -26,7 +26,8 @@ public class WeldDetector
         BinaryDataStorage storage,
         DateTime startTime,
         DateTime endTime,
-        List<Stoppage>? stoppages = null)
+        List<Stoppage>? stoppages = null,
+        List<Bend>? bends = null)
     {
         Console.WriteLine($"[WELD] Starting weld detection from {startTime} to {endTime}");
         Console.WriteLine($"[WELD] Config: DecimationFactor={_config.DecimationFactor}, ThresholdMult={_config.ThresholdMultiplier}");
@@ -210,9 +211,9 @@ public class WeldDetector
 
             // Step 11 (Optional): Pipeline section analysis
             Console.WriteLine("[WELD] Analyzing pipeline sections...");
-            // Called without bends or stoppages, so the bend and stoppage parts of the section
-            // analysis stay empty on this path.
-            await AnalyzePipelineSectionsAsync(storage, result);
+            // The bends and stoppages found before weld detection fill the sections' bend and
+            // stoppage figures.
+            await AnalyzePipelineSectionsAsync(storage, result, bends, stoppages);
 
             Console.WriteLine($"[WELD] Detection complete. {result.ValidWeldCount} valid welds, {result.NotableFeatureCount} notable features, {result.VibrationEventCount} vibration events, {result.PipelineSections.Count} pipeline sections analyzed.");
             _logger.LogInformation(
