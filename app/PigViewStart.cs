@@ -91,6 +91,8 @@ public static class PigViewStart
         var (settings, source) = AnalysisConfigPersistence.LoadForProject(project.ProjectDirectory);
         var wizard = AnalysisWizardSettings.LoadForProject(project.ProjectDirectory) ?? new AnalysisWizardSettings();
         output.WriteLine($"Analysis settings: {source}");
+        // The wizard's joint length reaches the weld detector through the settings.
+        settings.ExpectedJointLengthFeet ??= wizard.ExpectedJointLengthFeet;
         var options = BuildOptions(project, settings, wizard);
         if (AppSettingsPersistence.Load().EnableAISummariesByDefault)
         {
@@ -101,12 +103,28 @@ public static class PigViewStart
         var offset = TimeSpan.FromTicks(storage.TimeCorrectionOffsetTicks);
         var start = project.ProcessedMetadata.Values.Min(m => m.StartTime) + offset;
         var end = project.ProcessedMetadata.Values.Max(m => m.EndTime).AddSeconds(1) + offset;
-        var generator = new ReportGenerator(
-            services.GetRequiredService<ILogger<ReportGenerator>>(), services.GetRequiredService<ILogger<StoppageDetector>>(),
-            services.GetRequiredService<ILogger<GyroFilterProcessor>>(), services.GetRequiredService<ILogger<AccelHighPassProcessor>>(),
-            services.GetRequiredService<ILogger<BendDetector>>(), services.GetRequiredService<ILogger<WeldDetector>>(),
-            new StoppageDetectionConfig { SpikeThreshold = settings.SpikeThreshold, MinimumDurationSeconds = settings.MinimumDurationSeconds });
-        var report = await generator.GenerateReportAsync(storage, project.Name, start, end, ReportTier.Standard, options);
+        async Task<ReportData> Analyse(AnalysisConfigSettings config)
+        {
+            // A changed weld high-pass cutoff needs the high-pass channel built anew.
+            if (AnalysisAutoTuner.PatchExportOptions(options, config))
+                new AccelHighPassProcessor(services.GetRequiredService<ILogger<AccelHighPassProcessor>>()).DeleteHighPassAccelFiles(project.DataDirectory);
+            var generator = new ReportGenerator(
+                services.GetRequiredService<ILogger<ReportGenerator>>(), services.GetRequiredService<ILogger<StoppageDetector>>(),
+                services.GetRequiredService<ILogger<GyroFilterProcessor>>(), services.GetRequiredService<ILogger<AccelHighPassProcessor>>(),
+                services.GetRequiredService<ILogger<BendDetector>>(), services.GetRequiredService<ILogger<WeldDetector>>(),
+                new StoppageDetectionConfig { SpikeThreshold = config.SpikeThreshold, MinimumDurationSeconds = config.MinimumDurationSeconds });
+            return await generator.GenerateReportAsync(storage, project.Name, start, end, ReportTier.Standard, options);
+        }
+
+        ReportData report;
+        if (settings.EnableAutoTuning)
+        {
+            (report, settings, var tuning) = await TuneAsync(Analyse, settings, wizard, AnalysisAutoTuner.DefaultMaxIterations);
+            output.WriteLine($"Auto-tuning: {tuning.Summary}");
+            output.WriteLine($"Score trail: {string.Join(" -> ", tuning.ScoreHistory.Select(s => s.ToString("F2")))}; final {tuning.FinalScore:F2} ({tuning.QualityTier})");
+        }
+        else
+            report = await Analyse(settings);
         report.RunId = RunIdGenerator.Generate(project.ProjectDirectory, start, end);
 
         if (report.SpeedProfile != null)
@@ -128,6 +146,83 @@ public static class PigViewStart
 
         var export = await new ReportExportService(new StoragePlotRenderer(storage)).ExportReportAsync(report, options);
         return (report, export);
+    }
+
+    /// <summary>
+    /// Auto-tuning: analyses, evaluates and records each round, stops when the evaluation is
+    /// acceptable, when no parameter is left to change or when the rounds run out, and otherwise
+    /// adjusts the settings for the next round. The best weld and bend rounds are then merged and
+    /// analysed; the report comes from the merged settings or from the best round, whichever scores
+    /// higher.
+    /// </summary>
+    public static async Task<(ReportData Report, AnalysisConfigSettings Settings, AutoTuneResult Result)> TuneAsync(
+        Func<AnalysisConfigSettings, Task<ReportData>> analyse, AnalysisConfigSettings settings, AnalysisWizardSettings wizard, int maxIterations)
+    {
+        var (challenging, reason) = AnalysisAutoTuner.AssessDataDifficulty(wizard.Medium, wizard.Mounting);
+        var jointLength = wizard.ExpectedJointLengthFeet ?? settings.ExpectedJointLengthFeet;
+        AutoTuneEvaluation Evaluate(ReportData report, AnalysisConfigSettings config) =>
+            AnalysisAutoTuner.Evaluate(report, config, wizard.ExpectedSpeedMph, wizard.PipelineLengthMiles, jointLength, challenging);
+        var result = new AutoTuneResult { MaxIterations = maxIterations, IsChallengingDataset = challenging, DataDifficultyReason = reason };
+        var bracket = new BendAdjustmentBracket();
+        var config = settings;
+        (AnalysisConfigSettings Config, double Score, AutoTuneIterationSnapshot? Round) bestWeld = (config, -1, null), bestBend = (config, -1, null);
+        (AnalysisConfigSettings Config, double Score, AutoTuneIterationSnapshot? Round, ReportData? Report) best = (config, -1, null, null);
+
+        for (var iteration = 1; iteration <= maxIterations; iteration++)
+        {
+            var report = await analyse(config);
+            var evaluation = Evaluate(report, config);
+            bracket.Update(report.BendCount, report.DataDuration, config.AngularVelocityThreshold, config.MinimumBendDuration);
+            var round = new AutoTuneIterationSnapshot
+            {
+                Iteration = iteration, Score = evaluation.OverallScore, WeldScore = evaluation.WeldScore, BendScore = evaluation.BendScore,
+                WeldCount = report.WeldCount, BendCount = report.BendCount, MidRunStoppageCount = evaluation.MidRunStoppageCount,
+                RegionalUnderDetection = evaluation.RegionalUnderDetectionFraction, RegionalOverDetection = evaluation.RegionalOverDetectionFraction,
+                WeldMinPeakThreshold = config.WeldMinimumPeakThreshold, WeldThresholdMultiplier = config.WeldAdaptiveThresholdMultiplier,
+                WeldHighPassHz = config.WeldHighPassCutoffHz, WeldMinInterval = config.WeldMinimumIntervalSeconds,
+                AngularVelocityThreshold = config.AngularVelocityThreshold, MinBendDuration = config.MinimumBendDuration,
+                DetectionBias = AutoTuneIterationSnapshot.ClassifyBias(evaluation.RegionalUnderDetectionFraction, evaluation.RegionalOverDetectionFraction),
+                BendBias = AutoTuneIterationSnapshot.ClassifyBendBias(report, evaluation.BendAnalysisEnabled)
+            };
+            result.IterationSnapshots.Add(round);
+            result.ScoreHistory.Add(evaluation.OverallScore);
+            result.IterationsRun = iteration;
+            if (evaluation.WeldScore > bestWeld.Score) bestWeld = (config, evaluation.WeldScore, round);
+            if (evaluation.BendScore > bestBend.Score) bestBend = (config, evaluation.BendScore, round);
+            if (evaluation.OverallScore > best.Score) best = (config, evaluation.OverallScore, round, report);
+
+            if (evaluation.IsAcceptable)
+            {
+                result.Converged = true;
+                break;
+            }
+            if (iteration == maxIterations)
+                break;
+            var (next, adjustments) = AnalysisAutoTuner.ComputeAdjustments(report, config, evaluation, iteration,
+                wizard.ExpectedSpeedMph, wizard.PipelineLengthMiles, jointLength, wizard.Medium, bracket);
+            if (adjustments.Count == 0)
+                break;
+            result.AdjustmentsPerIteration.Add(adjustments);
+            config = next;
+        }
+
+        bestWeld.Round!.IsBestWeldIteration = true;
+        bestBend.Round!.IsBestBendIteration = true;
+        best.Round!.IsBestIteration = true;
+        if (!ReferenceEquals(bestWeld.Config, bestBend.Config))
+        {
+            var merged = AnalysisAutoTuner.MergeBestConfigs(bestWeld.Config, bestBend.Config, settings);
+            var report = await analyse(merged);
+            var score = Evaluate(report, merged).OverallScore;
+            if (score >= best.Score)
+                best = (merged, score, best.Round, report);
+        }
+        result.InitialScore = result.ScoreHistory[0];
+        result.FinalScore = best.Score;
+        result.FinalConfig = best.Config;
+        result.QualityTier = AnalysisAutoTuner.ClassifyOutcome(result.FinalScore, challenging, result.FinalScore > result.InitialScore);
+        result.Summary = AnalysisAutoTuner.BuildSummary(result);
+        return (best.Report!, best.Config, result);
     }
 
     /// <summary>

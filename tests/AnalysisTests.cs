@@ -66,6 +66,8 @@ public class AnalysisTests : IClassFixture<AnalysedRun>
         Assert.Contains(report.VibrationEvents, v => v.EventType == VibrationEventType.HighShock);
         Assert.Matches(@"^[0-9a-f]{64}$", report.RunId);
         Assert.Contains("Stoppages: 3 (1 Launcher, 1 Stoppage, 1 Receiver)", run.Output);
+        // Tuning is switched off in this project's settings, so the start analyses once.
+        Assert.DoesNotContain("Auto-tuning", run.Output);
     }
 
     [Fact]
