@@ -259,7 +259,7 @@ namespace PigViewAnalytics.Core.DeviceComms
     {
         public ushort RawAdc { get; set; }
         public ushort VoltageMillivolts { get; set; }
-        public double VoltageVolts => VoltageMillivolts / 100.0;
+        public double VoltageVolts => VoltageMillivolts / 1000.0;
     }
 
     public class DeviceProfile

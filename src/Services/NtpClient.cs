@@ -18,6 +18,11 @@ namespace PigViewAnalytics.Core.Services
             "pool.ntp.org"
         };
 
+        /// <summary>
+        /// The servers GetAccurateTimeAsync asks; a setting, so that it can point at this machine.
+        /// </summary>
+        public static string[] Servers { get; set; } = DefaultServers;
+
         private const int NtpPort = 123;
         private const int NtpPacketSize = 48;
 
@@ -32,10 +37,10 @@ namespace PigViewAnalytics.Core.Services
         {
             // All servers are queried at once, so the total wait is about one timeout rather than
             // one timeout per server.
-            var tasks = new Task<NtpResult>[DefaultServers.Length];
-            for (int i = 0; i < DefaultServers.Length; i++)
+            var tasks = new Task<NtpResult>[Servers.Length];
+            for (int i = 0; i < Servers.Length; i++)
             {
-                tasks[i] = QueryServerAsync(DefaultServers[i], timeoutMs, ct);
+                tasks[i] = QueryServerAsync(Servers[i], timeoutMs, ct);
             }
 
             // Wait for all to complete (or timeout)
@@ -51,7 +56,7 @@ namespace PigViewAnalytics.Core.Services
                 if (result.Success)
                 {
                     // The lowest round trip wins because the half-delay correction is least
-                    // uncertain there. The order of DefaultServers sets no priority.
+                    // uncertain there. The order of Servers sets no priority.
                     if (best == null || result.RoundTripTime < best.RoundTripTime)
                     {
                         best = result;
