@@ -125,7 +125,7 @@ public static class PigViewStart
         }
         else
             report = await Analyse(settings);
-        report.RunId = RunIdGenerator.Generate(project.ProjectDirectory, start, end);
+        report.RunId = RunIdGenerator.Generate(project.FilePath, start, end);
 
         if (report.SpeedProfile != null)
             await new SpeedProfileWriter(services.GetRequiredService<ILogger<SpeedProfileWriter>>())
