@@ -39,12 +39,15 @@ public class AnalysedRun : IAsyncLifetime
     public Task DisposeAsync() => Services.DisposeAsync().AsTask();
 }
 
+/// <summary>
+/// Tests that write the user's settings files, or share the analysed run, run one after another.
+/// </summary>
 [CollectionDefinition("user settings", DisableParallelization = true)]
-public class UserSettingsCollection { }
+public class UserSettingsCollection : ICollectionFixture<AnalysedRun> { }
 
 /// <summary>Jobs 7 to 11: analysis, report export, AI summaries, speed channel, quality warnings.</summary>
 [Collection("user settings")]
-public class AnalysisTests : IClassFixture<AnalysedRun>
+public class AnalysisTests
 {
     private readonly AnalysedRun run;
 

@@ -6,7 +6,7 @@ namespace PigViewAnalytics.Tests;
 
 /// <summary>Job 12, the auto-tune building blocks, and the start's auto-tuning loop.</summary>
 [Collection("user settings")]
-public class AutoTuneTests : IClassFixture<AnalysedRun>
+public class AutoTuneTests
 {
     private readonly AnalysedRun run;
 
