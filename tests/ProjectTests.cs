@@ -120,6 +120,18 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task ProjectCallsRefuseMissingProjectsFoldersAndNames()
+    {
+        var manager = NewManager();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.AddFilesToProjectAsync(new[] { ShortRun }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.GetOverviewDataAsync());
+        await Assert.ThrowsAsync<FileNotFoundException>(() => manager.LoadProjectAsync(Path.Combine(TempDir(), "none.pigproj")));
+        await Assert.ThrowsAsync<ArgumentException>(() => manager.CreateNewProjectAsync(" ", TempDir()));
+        await Assert.ThrowsAsync<ArgumentException>(() => manager.CreateNewProjectAsync("p", ""));
+        Assert.Equal("No Project Loaded", manager.GetProjectStatistics().ProjectName);
+    }
+
+    [Fact]
     public async Task MissingFileFailsTheImportAfterTheOthersAreDone()
     {
         var manager = NewManager();

@@ -139,6 +139,30 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task FileStatusAndConsistencyComeFromTheParsedChannels()
+    {
+        var parser = new BioFormatParser(NullLogger<BioFormatParser>.Instance);
+        var full = await parser.ParseFileAsync(ShortRun);
+        var noGyro = await parser.ParseFileAsync(ShortRun);
+        noGyro.FilePath = "/elsewhere/no-gyro.pigdat";
+        noGyro.Data.GyroX.Clear();
+        noGyro.Data.GyroY.Clear();
+        noGyro.Data.GyroZ.Clear();
+        var service = new VisualizationDataService(NullLogger<VisualizationDataService>.Instance, NewManager());
+
+        var status = await service.GetFileProcessingStatusAsync(new[] { full, noGyro });
+        Assert.Equal(8, status[ShortRun].SensorCount);
+        Assert.Equal(5, status[noGyro.FilePath].SensorCount);
+        Assert.True(status[ShortRun].IsProcessed);
+
+        Assert.True((await service.CheckFileConsistencyAsync(new[] { full, full })).IsConsistent);
+        var mixed = await service.CheckFileConsistencyAsync(new[] { full, noGyro });
+        Assert.False(mixed.IsConsistent);
+        Assert.Equal(new[] { noGyro.FilePath }, mixed.InconsistentFiles);
+        Assert.Equal("No Project Loaded", (await service.GetProjectStatisticsAsync())!.ProjectName);
+    }
+
+    [Fact]
     public async Task UnreadablePigdatFileIsRefusedByBothPaths()
     {
         var folder = TempDir();
