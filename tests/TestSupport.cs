@@ -10,19 +10,24 @@ namespace PigViewAnalytics.Tests;
 /// </summary>
 internal static class TestSupport
 {
+    /// <summary>Everything a test run writes, deleted by the next run.</summary>
+    private static readonly string RunFolder = Path.Combine(Path.GetTempPath(), "pigview-tests-" + Guid.NewGuid().ToString("N"));
+
     /// <summary>
-    /// The user data folders (global settings, presets, calibrations) point into a temp folder
-    /// for the whole test run.
+    /// The user data folders (global settings, presets, calibrations) point into the run's temp
+    /// folder.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void UseTempUserFolders()
     {
-        var home = Path.Combine(Path.GetTempPath(), "pigview-tests", "user-" + Guid.NewGuid().ToString("N"));
         foreach (var (variable, folder) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config") })
         {
-            Directory.CreateDirectory(Path.Combine(home, folder));
-            Environment.SetEnvironmentVariable(variable, Path.Combine(home, folder));
+            Directory.CreateDirectory(Path.Combine(RunFolder, "user", folder));
+            Environment.SetEnvironmentVariable(variable, Path.Combine(RunFolder, "user", folder));
         }
+        // Earlier runs' folders go first; a run cannot remove its own while its test host ends.
+        foreach (var earlier in Directory.GetDirectories(Path.GetTempPath(), "pigview-tests-*").Where(d => d != RunFolder))
+            Directory.Delete(earlier, true);
     }
 
     /// <summary>First packet of every generated run (the generator's default start, UTC).</summary>
@@ -38,7 +43,7 @@ internal static class TestSupport
 
     public static string TempDir()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "pigview-tests", Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(RunFolder, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }
