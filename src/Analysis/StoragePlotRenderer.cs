@@ -14,6 +14,8 @@ public class StoragePlotRenderer : IPlotRenderer
         { (SensorType.AccelerometerX, "X"), (SensorType.AccelerometerY, "Y"), (SensorType.AccelerometerZ, "Z") };
     private static readonly (SensorType, string)[] Gyroscope =
         { (SensorType.GyroscopeX, "X"), (SensorType.GyroscopeY, "Y"), (SensorType.GyroscopeZ, "Z") };
+    private static readonly (SensorType, string)[] Pressure = { (SensorType.Pressure, "Pressure") };
+    private static readonly (SensorType, string)[] Temperature = { (SensorType.Temperature, "Temperature") };
 
     private readonly BinaryDataStorage _storage;
 
@@ -29,8 +31,7 @@ public class StoragePlotRenderer : IPlotRenderer
 
     public async Task<byte[]?> RenderPressurePlotAsync(DateTime startTime, DateTime endTime, int width, int height, CancellationToken cancellationToken = default)
     {
-        return await RenderChannelsAsync("Pressure", $"Pressure ({_storage.GetPressureUnit()})", startTime, endTime, width, height,
-            new[] { (SensorType.Pressure, "Pressure") });
+        return await RenderChannelsAsync("Pressure", $"Pressure ({_storage.GetPressureUnit()})", startTime, endTime, width, height, Pressure);
     }
 
     public async Task<Dictionary<string, byte[]>> RenderStoppagePlotsAsync(Stoppage stoppage, int width, int height,
@@ -97,11 +98,11 @@ public class StoragePlotRenderer : IPlotRenderer
         var wanted = new List<(bool, string, string, string, (SensorType, string)[])>
         {
             (accelerometer, "accel", "accelerometer", "Acceleration (g)", Accelerometer),
-            (pressure, "pressure", "pressure", $"Pressure ({_storage.GetPressureUnit()})", new[] { (SensorType.Pressure, "Pressure") }),
+            (pressure, "pressure", "pressure", $"Pressure ({_storage.GetPressureUnit()})", Pressure),
             (gyroscope, "gyro", "gyroscope", "Angular rate (°/s)", Gyroscope),
-            (temperature, temperatureKey, "temperature", $"Temperature ({_storage.GetTemperatureUnit()})", new[] { (SensorType.Temperature, "Temperature") })
+            (temperature, temperatureKey, "temperature", $"Temperature ({_storage.GetTemperatureUnit()})", Temperature)
         };
-        foreach (var (include, key, name, yLabel, channels) in wanted.Where(w => w.Item1))
+        foreach (var (_, key, name, yLabel, channels) in wanted.Where(w => w.Item1))
         {
             cancellationToken.ThrowIfCancellationRequested();
             var image = await RenderChannelsAsync($"{title} - {name}", yLabel, startTime, endTime, width, height, channels);
