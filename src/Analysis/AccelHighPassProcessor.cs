@@ -284,9 +284,16 @@ public class AccelHighPassProcessor
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
         var buffer = new byte[sampleCount * sizeof(float)];
         
-        // A single ReadAsync call may return fewer bytes than asked; its count is not checked
-        // here.
-        await stream.ReadAsync(buffer, 0, buffer.Length);
+        // A single ReadAsync call may return fewer bytes than asked, so reads repeat until the
+        // buffer is full.
+        int totalRead = 0;
+        while (totalRead < buffer.Length)
+        {
+            int read = await stream.ReadAsync(buffer, totalRead, buffer.Length - totalRead);
+            if (read == 0)
+                throw new EndOfStreamException($"Unexpected end of file: {filePath}");
+            totalRead += read;
+        }
         // Copies raw bytes into floats in the machine's byte order, matching how
         // WriteBinaryFloatFileAsync stores them.
         Buffer.BlockCopy(buffer, 0, result, 0, buffer.Length);
