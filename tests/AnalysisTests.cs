@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
@@ -110,6 +111,28 @@ public class AnalysisTests
         Assert.Contains("executive-summary", links);
         Assert.Contains("pig-performance-summary", links);
         Assert.All(links, link => Assert.Contains(link, ids));
+    }
+
+    [Fact]
+    public void ChartNumbersStayValidUnderACommaDecimalCulture()
+    {
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            var html = new HtmlReportBuilder().BuildReport(run.Report, PigViewStart.BuildOptions(run.Manager.CurrentBinaryProject!, new AnalysisConfigSettings(), new AnalysisWizardSettings()));
+            var lines = Regex.Matches(html, @"^.*(Data = \[|labels\.map\(\(\) =>|transform=""rotate|<circle cx=""\d).*$", RegexOptions.Multiline).Select(m => m.Value).ToList();
+            Assert.Contains(lines, l => l.Contains("rotate("));
+            Assert.Contains(lines, l => l.Contains("labels.map"));
+            // Decimal commas, not the [5,5] dash pattern.
+            Assert.All(lines, l => Assert.DoesNotMatch(@"\d,\d(?!\])", l));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 
     [Fact]

@@ -67,11 +67,11 @@ public partial class HtmlReportBuilder
             // Missing values are written as the JavaScript literal null, so Chart.js leaves a gap
             // instead of drawing zero. Each array gets exactly one entry per label, which keeps
             // every dataset aligned with the x-axis.
-            baselineData.Add(s.MedianAccelerometerG.HasValue ? $"{s.MedianAccelerometerG:F4}" : "null");
-            maxData.Add(s.MaxAccelerometerG.HasValue ? $"{s.MaxAccelerometerG:F4}" : "null");
-            p90Data.Add(s.P90AccelerometerG.HasValue ? $"{s.P90AccelerometerG:F4}" : "null");
-            p10Data.Add(s.P10AccelerometerG.HasValue ? $"{s.P10AccelerometerG:F4}" : "null");
-            elevationData.Add(s.BaselineElevationPercent.HasValue ? $"{s.BaselineElevationPercent:F1}" : "null");
+            baselineData.Add(s.MedianAccelerometerG.HasValue ? FormattableString.Invariant($"{s.MedianAccelerometerG:F4}") : "null");
+            maxData.Add(s.MaxAccelerometerG.HasValue ? FormattableString.Invariant($"{s.MaxAccelerometerG:F4}") : "null");
+            p90Data.Add(s.P90AccelerometerG.HasValue ? FormattableString.Invariant($"{s.P90AccelerometerG:F4}") : "null");
+            p10Data.Add(s.P10AccelerometerG.HasValue ? FormattableString.Invariant($"{s.P10AccelerometerG:F4}") : "null");
+            elevationData.Add(s.BaselineElevationPercent.HasValue ? FormattableString.Invariant($"{s.BaselineElevationPercent:F1}") : "null");
             // IndexOf gives the position in the sampled list, which matches the chart index. It is
             // a linear search, so this loop grows with the square of up to 400 points.
             if (s.IsRoughSection) roughIndices.Add(sorted.IndexOf(s));
@@ -119,7 +119,7 @@ public partial class HtmlReportBuilder
         sb.AppendLine("                            { label: 'P10', data: p10Data, borderColor: '#4CAF50', borderWidth: 1.5, pointRadius: 0, tension: 0.3 },");
         // The average is baked in as a constant and repeated once per label to draw a flat dashed
         // reference line.
-        sb.AppendLine($"                            {{ label: 'Avg', data: labels.map(() => {avgB:F4}), borderColor: '#999', borderDash: [5,5], borderWidth: 1, pointRadius: 0 }}");
+        sb.AppendLine(FormattableString.Invariant($"                            {{ label: 'Avg', data: labels.map(() => {avgB:F4}), borderColor: '#999', borderDash: [5,5], borderWidth: 1, pointRadius: 0 }}"));
         sb.AppendLine("                        ]},");
         sb.AppendLine("                        options: { responsive: true, maintainAspectRatio: false, animation: false,");
         sb.AppendLine("                            plugins: { legend: { display: true, position: 'top', labels: { boxWidth: 10, padding: 6, font: { size: 8 } } } },");
@@ -197,8 +197,8 @@ public partial class HtmlReportBuilder
                 lbl = $"S{s.SectionNumber}";
             }
             labels.Add(lbl);
-            baselineData.Add(s.MedianAccelerometerG.HasValue ? $"{s.MedianAccelerometerG:F4}" : "null");
-            elevationData.Add(s.BaselineElevationPercent.HasValue ? $"{s.BaselineElevationPercent:F1}" : "null");
+            baselineData.Add(s.MedianAccelerometerG.HasValue ? FormattableString.Invariant($"{s.MedianAccelerometerG:F4}") : "null");
+            elevationData.Add(s.BaselineElevationPercent.HasValue ? FormattableString.Invariant($"{s.BaselineElevationPercent:F1}") : "null");
             // Indices refer to the sampled list and drive the point colouring in the baseline
             // chart.
             if (s.IsRoughSection) roughIndices.Add(sorted.IndexOf(s));
@@ -248,7 +248,7 @@ public partial class HtmlReportBuilder
         sb.AppendLine("                                pointBackgroundColor: baselineData.map((v, i) => roughIndices.includes(i) ? '#E65100' : '#1976D2')");
         sb.AppendLine("                            }, {");
         sb.AppendLine("                                label: 'Average',");
-        sb.AppendLine($"                                data: labels.map(() => {avgBaseline:F4}),");
+        sb.AppendLine(FormattableString.Invariant($"                                data: labels.map(() => {avgBaseline:F4}),"));
         sb.AppendLine("                                borderColor: '#999',");
         sb.AppendLine("                                borderDash: [5, 5],");
         sb.AppendLine("                                pointRadius: 0,");
