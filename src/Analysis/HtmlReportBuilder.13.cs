@@ -117,7 +117,7 @@ public partial class HtmlReportBuilder
         svg.AppendLine("  <line x1=\"10\" y1=\"60\" x2=\"110\" y2=\"60\" stroke=\"#666\" stroke-width=\"1\" stroke-dasharray=\"3,3\" opacity=\"0.5\"/>");
         
         // Pig body representation (rectangle rotated by tilt angle)
-        svg.AppendLine($"  <g transform=\"rotate({tiltRad:F1}, 60, 60)\">");
+        svg.AppendLine(FormattableString.Invariant($"  <g transform=\"rotate({tiltRad:F1}, 60, 60)\">"));
         // The pig body is drawn horizontally about the centre, from x=30 to 90 and y=45 to 75. The
         // surrounding group's rotate turns it about (60,60).
         svg.AppendLine("    <rect x=\"30\" y=\"45\" width=\"60\" height=\"30\" rx=\"5\" ry=\"5\" fill=\"#2196F3\" stroke=\"#1565C0\" stroke-width=\"2\"/>");
@@ -136,7 +136,7 @@ public partial class HtmlReportBuilder
         double clockY = 60 - 55 * Math.Cos(clockRad);
         // The dot sits on the outer ring of radius 55, so it marks a position on the cross-section
         // rather than a tilt.
-        svg.AppendLine($"  <circle cx=\"{clockX:F1}\" cy=\"{clockY:F1}\" r=\"6\" fill=\"#FF9800\" stroke=\"#EF6C00\" stroke-width=\"1\"/>");
+        svg.AppendLine(FormattableString.Invariant($"  <circle cx=\"{clockX:F1}\" cy=\"{clockY:F1}\" r=\"6\" fill=\"#FF9800\" stroke=\"#EF6C00\" stroke-width=\"1\"/>"));
         
         // Center point
         svg.AppendLine("  <circle cx=\"60\" cy=\"60\" r=\"3\" fill=\"#9E9E9E\"/>");
