@@ -152,8 +152,8 @@ public class WeldDetector
             Console.WriteLine($"[WELD] Calculating smoothed speed profile with window={smoothingWindow}...");
             // This must run after CalculateSpeedProfile, because it reads SpeedSegments and
             // overwrites the profile's mph statistics with values taken from the smoothed
-            // segments.
-            CalculateSmoothedSpeedProfile(result.SpeedProfile, smoothingWindow);
+            // segments between launch and receive.
+            CalculateSmoothedSpeedProfile(result.SpeedProfile, smoothingWindow, launchTime, receiveTime);
             Console.WriteLine($"[WELD] Generated {result.SpeedProfile.SmoothedSpeedSegments.Count} smoothed speed segments");
 
             // Step 7: Calculate quality metrics
@@ -1392,7 +1392,7 @@ public class WeldDetector
     /// Stoppages (very low WPS with long intervals) are excluded from smoothing to preserve them as flat regions.
     /// Creates a separate smoothed set of segments for charting.
     /// </summary>
-    private void CalculateSmoothedSpeedProfile(WeldBasedSpeedProfile profile, int medianWindowSize = 5)
+    private void CalculateSmoothedSpeedProfile(WeldBasedSpeedProfile profile, int medianWindowSize = 5, DateTime? launchTime = null, DateTime? receiveTime = null)
     {
         var rawSegments = profile.SpeedSegments;
 
@@ -1507,6 +1507,8 @@ public class WeldDetector
         if (profile.JointLengthFeet.HasValue)
         {
             var smoothedSpeeds = smoothedSegments
+                .Where(s => (!launchTime.HasValue || s.StartTime >= launchTime.Value) &&
+                            (!receiveTime.HasValue || s.EndTime <= receiveTime.Value))
                 .Where(s => s.SpeedMph.HasValue)
                 .Select(s => s.SpeedMph!.Value)
                 .ToList();
