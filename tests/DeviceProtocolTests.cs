@@ -63,6 +63,9 @@ public class DeviceProtocolTests
         var txStatus = DeviceProtocol.ParseTxCtrlUpdate(tx);
         Assert.Equal((true, true, 123.45, (byte)80, "FSK"), (txStatus.PrimaryEnabled, txStatus.SecondaryEnabled, txStatus.PrimaryFreqHz, txStatus.PrimaryAmpPercent, txStatus.PrimaryModeString));
 
+        // An older payload ends before the optional secondary extended block.
+        Assert.Equal(123.45, DeviceProtocol.ParseTxCtrlUpdate(tx[..23]).PrimaryFreqHz);
+
         var slog = DeviceProtocol.ParseSlogUpdate(new byte[] { 1, 2 });
         Assert.Equal(("Recording", true), (slog.ControlModeString, slog.IsRecording));
 

@@ -209,7 +209,7 @@ namespace PigViewAnalytics.Core.DeviceComms
         /// </summary>
         public static TxCtrlStatus ParseTxCtrlUpdate(byte[] payload)
         {
-            if (payload.Length < 30) return new TxCtrlStatus();
+            if (payload.Length < 23) return new TxCtrlStatus();
 
             int idx = 0;
             TxCtrlStatus status = new TxCtrlStatus();
