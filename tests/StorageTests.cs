@@ -163,6 +163,26 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task SecondPressureAndGeometryChannelsReachTheParsedData()
+    {
+        // The header's bitmaps also enable pressure channel 2 (medium 0x02) and geometry (high
+        // 0x100), so each packet carries 10 more samples after pressure and 40 after the gyroscope.
+        var raw = File.ReadAllBytes(ShortRun);
+        var file = new List<byte>(raw[..55]);
+        file[33] |= 0x01;
+        file[38] |= 0x02;
+        for (int offset = 55; offset + 530 <= raw.Length; offset += 530)
+            file.AddRange([.. raw[offset..(offset + 50)], .. new byte[20], .. raw[(offset + 50)..(offset + 530)], .. new byte[80]]);
+        var path = Path.Combine(TempDir(), "extra.pigdat");
+        File.WriteAllBytes(path, file.ToArray());
+
+        var parsed = await new BioFormatParser(NullLogger<BioFormatParser>.Instance).ParseFileAsync(path);
+        Assert.False(parsed.HasErrors);
+        Assert.Equal(ShortRunPackets * 10, parsed.Data.PressureChannel2.Count);
+        Assert.Equal(ShortRunPackets * 40, parsed.Data.GeometrySensor.Count);
+    }
+
+    [Fact]
     public async Task UnreadablePigdatFileIsRefusedByBothPaths()
     {
         var folder = TempDir();

@@ -788,6 +788,17 @@ namespace PigViewAnalytics.Core.Parsers
                     }
                 }
 
+                // Process pressure channel 2 (medium rate - 10 samples)
+                if (packet.PressureChannel2 != null)
+                {
+                    for (int i = 0; i < packet.PressureChannel2.Length; i++)
+                    {
+                        var sampleTime = packetDateTime.AddMilliseconds(i * mediumRateMs);
+                        var relativeTime = (sampleTime - processedData.StartTime).TotalMilliseconds;
+                        processedData.PressureChannel2.Add(new DataPoint(relativeTime, packet.PressureChannel2[i], sampleTime));
+                    }
+                }
+
                 // Process battery voltage (high rate - 40 samples)
                 if (packet.BatteryVoltageArray != null)
                 {
@@ -796,6 +807,17 @@ namespace PigViewAnalytics.Core.Parsers
                         var sampleTime = packetDateTime.AddMilliseconds(i * highRateMs);
                         var relativeTime = (sampleTime - processedData.StartTime).TotalMilliseconds;
                         processedData.BatteryVoltageHighRate.Add(new DataPoint(relativeTime, packet.BatteryVoltageArray[i], sampleTime));
+                    }
+                }
+
+                // Process geometry sensor (high rate - 40 samples)
+                if (packet.GeometrySensor != null)
+                {
+                    for (int i = 0; i < packet.GeometrySensor.Length; i++)
+                    {
+                        var sampleTime = packetDateTime.AddMilliseconds(i * highRateMs);
+                        var relativeTime = (sampleTime - processedData.StartTime).TotalMilliseconds;
+                        processedData.GeometrySensor.Add(new DataPoint(relativeTime, packet.GeometrySensor[i], sampleTime));
                     }
                 }
 
