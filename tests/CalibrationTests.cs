@@ -53,9 +53,9 @@ public class CalibrationTests
 
         var millimetres = GeometryCalibrationManager.ConvertCalibrationUnits(loaded, GeometryUnits.Millimeters);
         Assert.Equal("millimeters", millimetres.Units);
-        Assert.Equal(1, millimetres.Calibration.Degree);
-        // The converted curve is the straight line through the end points, in millimetres.
-        Assert.Equal(loaded.ApplyCalibration(0) * 25.4, millimetres.ApplyCalibration(0), 9);
+        Assert.Equal(2, millimetres.Calibration.Degree);
+        // The converted curve keeps its shape, in millimetres.
+        Assert.Equal(loaded.ApplyCalibration(500) * 25.4, millimetres.ApplyCalibration(500), 9);
         Assert.Equal(loaded.ApplyCalibration(1000) * 25.4, millimetres.ApplyCalibration(1000), 9);
         Assert.Equal(101.6, millimetres.Calibration.ValidRange.MaxOutput, 9);
         Assert.Same(loaded, GeometryCalibrationManager.ConvertCalibrationUnits(loaded, GeometryUnits.Inches));

@@ -396,8 +396,8 @@ namespace PigViewAnalytics.Core.Services
             if (sourceCalibration.UnitsEnum == targetUnits)
                 return sourceCalibration;
 
-            // The coefficient array set here is replaced at the end of the method; only its length
-            // is copied from the source.
+            // The coefficient array set here is filled at the end of the method from the source
+            // coefficients, scaled to the target units.
             var convertedCal = new GeometryCalibration
             {
                 DeviceType = sourceCalibration.DeviceType,
@@ -431,35 +431,10 @@ namespace PigViewAnalytics.Core.Services
                 }
             };
 
-            // Convert by sampling the source calibration at several points
-            var testPoints = new List<(double Input, double Output)>();
-            // 101 evenly spaced points are built, but only the first and last shape the result, so
-            // a curved source becomes a straight line.
-            double inputRange = sourceCalibration.Calibration.ValidRange.MaxInput -
-                               sourceCalibration.Calibration.ValidRange.MinInput;
-
-            // Generate test points
-            for (int i = 0; i <= 100; i++)
-            {
-                double testInput = sourceCalibration.Calibration.ValidRange.MinInput +
-                                  (inputRange * i / 100.0);
-                double sourceOutput = sourceCalibration.ApplyCalibration(testInput);
-                double convertedOutput = GeometryCalibration.ConvertUnits(sourceOutput,
-                                                                         sourceCalibration.UnitsEnum, targetUnits);
-                testPoints.Add((testInput, convertedOutput));
-            }
-
-            // Fit a linear approximation through the first and last points
-            var firstPoint = testPoints.First();
-            var lastPoint = testPoints.Last();
-
-            // Straight line through the two end points; e.g. 0→0 in and 4095→40.95 in, converted
-            // to mm, gives slope 0.254 and intercept 0.
-            double slope = (lastPoint.Output - firstPoint.Output) / (lastPoint.Input - firstPoint.Input);
-            double intercept = firstPoint.Output - slope * firstPoint.Input;
-
-            convertedCal.Calibration.Coefficients = [intercept, slope];
-            convertedCal.Calibration.Degree = 1;
+            // Unit conversion scales output linearly, so each coefficient scales by the same factor
+            for (int i = 0; i < convertedCal.Calibration.Coefficients.Length; i++)
+                convertedCal.Calibration.Coefficients[i] = GeometryCalibration.ConvertUnits(
+                    sourceCalibration.Calibration.Coefficients[i], sourceCalibration.UnitsEnum, targetUnits);
 
             return convertedCal;
         }
