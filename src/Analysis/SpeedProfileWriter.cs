@@ -201,14 +201,9 @@ public class SpeedProfileWriter
 
         await using var stream = new FileStream(timestampPath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
         var buffer = new byte[totalSamples * 8];
-        // The whole file is expected in one read; anything short of the full buffer is treated as
-        // an error.
-        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-
-        if (bytesRead != buffer.Length)
-        {
-            throw new IOException($"Expected {buffer.Length} bytes but read {bytesRead}");
-        }
+        // A single read may return fewer bytes than asked, so reads repeat until the buffer is
+        // full; a file that ends short of it is an error.
+        await stream.ReadExactlyAsync(buffer);
 
         // Copy bytes to long array
         Buffer.BlockCopy(buffer, 0, timestamps, 0, buffer.Length);
