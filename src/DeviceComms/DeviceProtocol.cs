@@ -277,7 +277,7 @@ namespace PigViewAnalytics.Core.DeviceComms
 
         public static StartupStatus ParseStartupUpdate(byte[] payload)
         {
-            if (payload.Length < 10) return new StartupStatus();
+            if (payload.Length < 9) return new StartupStatus();
 
             int idx = 0;
             StartupStatus status = new StartupStatus();
@@ -301,7 +301,7 @@ namespace PigViewAnalytics.Core.DeviceComms
 
         public static SensorStatus ParseSensorUpdate(byte[] payload)
         {
-            if (payload.Length < 8) return new SensorStatus();
+            if (payload.Length < 6) return new SensorStatus();
 
             int idx = 0;
             SensorStatus status = new SensorStatus();
