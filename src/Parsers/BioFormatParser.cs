@@ -176,13 +176,13 @@ namespace PigViewAnalytics.Core.Parsers
                     var headerSyncWord = ReadUInt16BigEndian(reader);
 
                     _logger.LogInformation("Header sync word: 0x{SyncWord:X4} (expected 0x{ExpectedSync:X4})", 
-                        headerSyncWord, (ushort)0xC8EC);
+                        headerSyncWord, PigDataConstants.FILE_HEADER_SYNC);
 
                     // 0xC8EC is read big-endian, so the file must start with byte C8 followed by
                     // EC.
-                    if (headerSyncWord != 0xC8EC)
+                    if (headerSyncWord != PigDataConstants.FILE_HEADER_SYNC)
                     {
-                        throw new InvalidDataException($"Invalid file header sync word: 0x{headerSyncWord:X4}, expected 0x{(ushort)0xC8EC:X4}");
+                        throw new InvalidDataException($"Invalid file header sync word: 0x{headerSyncWord:X4}, expected 0x{PigDataConstants.FILE_HEADER_SYNC:X4}");
                     }
                     
                     // Read file version
@@ -214,9 +214,9 @@ namespace PigViewAnalytics.Core.Parsers
             var syncWord = ReadUInt16BigEndian(reader);
             // This check repeats the one in ValidateFileFormatAsync because ParseHeaderOnlyAsync
             // calls this method without validating first.
-            if (syncWord != 0xC8EC)
+            if (syncWord != PigDataConstants.FILE_HEADER_SYNC)
             {
-                throw new InvalidDataException($"Invalid file header sync word: 0x{syncWord:X4}, expected 0x{(ushort)0xC8EC:X4}");
+                throw new InvalidDataException($"Invalid file header sync word: 0x{syncWord:X4}, expected 0x{PigDataConstants.FILE_HEADER_SYNC:X4}");
             }
 
             var header = new PigDataFileHeader
@@ -399,7 +399,7 @@ namespace PigViewAnalytics.Core.Parsers
             var syncWord = ReadUInt16BigEndian(reader);
             
             // Validate sync word for standard data packets
-            if (syncWord != 0x894A)
+            if (syncWord != PigDataConstants.DATA_PACKET_SYNC)
             {
                 // Try to find the next sync word
                 return null;

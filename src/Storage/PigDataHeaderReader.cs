@@ -169,7 +169,7 @@ namespace PigViewAnalytics.Core.Storage
             var syncPattern = ReadUInt16BigEndian(reader);
             // Every header starts with this sync word, stored big-endian. Any other value throws,
             // and ReadHeaderAsync turns that into a null result.
-            if (syncPattern != 0xC8EC)
+            if (syncPattern != PigDataConstants.FILE_HEADER_SYNC)
             {
                 throw new InvalidOperationException($"Invalid file header sync word in {filePath}: 0x{syncPattern:X4}");
             }

@@ -266,7 +266,7 @@ namespace PigViewAnalytics.Core.Storage
             var syncWord = ReadUInt16BigEndian(reader);
             // The file must start with this big-endian sync value; anything else aborts the whole
             // file.
-            if (syncWord != 0xC8EC)
+            if (syncWord != PigDataConstants.FILE_HEADER_SYNC)
                 throw new InvalidOperationException($"Invalid file header sync word: 0x{syncWord:X4}");
 
             var header = new PigDataFileHeader
@@ -344,10 +344,10 @@ namespace PigViewAnalytics.Core.Storage
                 var syncWord = ReadUInt16BigEndian(reader);
                 // Each packet must start with this sync value; SeekToNextPacketAsync looks for the
                 // same value.
-                if (syncWord != 0x894A)
+                if (syncWord != PigDataConstants.DATA_PACKET_SYNC)
                 {
                     _logger.LogDebug("Invalid sync word at position {Position}: 0x{SyncWord:X4}, expected 0x{ExpectedSync:X4}", 
-                                   startPosition, syncWord, (ushort)0x894A);
+                                   startPosition, syncWord, PigDataConstants.DATA_PACKET_SYNC);
                     // Back to the bad sync word, so that the resync search starts one byte after it.
                     reader.BaseStream.Position = startPosition;
                     return null; // Invalid packet - DataService expects continuous valid packets
@@ -489,7 +489,7 @@ namespace PigViewAnalytics.Core.Storage
                 {
                     var syncWord = BinaryPrimitives.ReadUInt16BigEndian(buffer);
                     
-                    if (syncWord == 0x894A)
+                    if (syncWord == PigDataConstants.DATA_PACKET_SYNC)
                     {
                         // Found sync word, position at the beginning of it
                         reader.BaseStream.Position -= 2;
@@ -1251,7 +1251,7 @@ namespace PigViewAnalytics.Core.Storage
             else
             {
                 // Fallback: standard timing from packet start using PigDataConstants
-                long packetStartTicks = PigViewAnalytics.Core.Models.PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
+                long packetStartTicks = PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
                 // 10,000,000 ticks / 476 is about 21008 ticks, truncated.
                 long intervalTicks = 21008L; // 1/476 sec in ticks
                 
@@ -1309,7 +1309,7 @@ namespace PigViewAnalytics.Core.Storage
             }
             
             // Fallback: standard timestamp using PigDataConstants
-            return PigViewAnalytics.Core.Models.PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
+            return PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
         }
 
         /// <summary>
@@ -1371,7 +1371,7 @@ namespace PigViewAnalytics.Core.Storage
             else
             {
                 // Fallback: Same method as high-rate sensors
-                long packetStartTicks = PigViewAnalytics.Core.Models.PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
+                long packetStartTicks = PigDataConstants.EPOCH_START.AddSeconds(currentPacket.Timestamp).Ticks;
                 // 10,000,000 / 119 is about 84033.6 ticks, truncated.
                 long intervalTicks = 84033L; // 1/119 sec in ticks
                 
@@ -1392,7 +1392,7 @@ namespace PigViewAnalytics.Core.Storage
             if (_currentPacket != null)
             {
                 // Convert Unix timestamp seconds to DateTime, then to ticks
-                return PigViewAnalytics.Core.Models.PigDataConstants.EPOCH_START.AddSeconds(_currentPacket.Timestamp).Ticks;
+                return PigDataConstants.EPOCH_START.AddSeconds(_currentPacket.Timestamp).Ticks;
             }
             return DateTime.UtcNow.Ticks;
         }
