@@ -95,9 +95,8 @@ public partial class HtmlReportBuilder
             return string.Empty;
         }
         
-        // SVG rotate() takes degrees, so the tilt value is passed through unconverted despite the
-        // variable name.
-        double tiltRad = tiltAngle.Value;
+        // SVG rotate() takes degrees, so the tilt value is passed through unconverted.
+        double tiltDegrees = tiltAngle.Value;
         // Only the clock position is converted to radians, because it feeds Math.Sin and Math.Cos.
         // For example, 90 becomes pi/2.
         double clockRad = clockPosition.Value * Math.PI / 180.0;
@@ -117,7 +116,7 @@ public partial class HtmlReportBuilder
         svg.AppendLine("  <line x1=\"10\" y1=\"60\" x2=\"110\" y2=\"60\" stroke=\"#666\" stroke-width=\"1\" stroke-dasharray=\"3,3\" opacity=\"0.5\"/>");
         
         // Pig body representation (rectangle rotated by tilt angle)
-        svg.AppendLine(FormattableString.Invariant($"  <g transform=\"rotate({tiltRad:F1}, 60, 60)\">"));
+        svg.AppendLine(FormattableString.Invariant($"  <g transform=\"rotate({tiltDegrees:F1}, 60, 60)\">"));
         // The pig body is drawn horizontally about the centre, from x=30 to 90 and y=45 to 75. The
         // surrounding group's rotate turns it about (60,60).
         svg.AppendLine("    <rect x=\"30\" y=\"45\" width=\"60\" height=\"30\" rx=\"5\" ry=\"5\" fill=\"#2196F3\" stroke=\"#1565C0\" stroke-width=\"2\"/>");
