@@ -302,18 +302,15 @@ public class WeldDetector
             // Fallback: compute high-pass manually
             Console.WriteLine($"[WELD] Pre-computed high-pass data not found - falling back to raw - lowpass");
 
-            // The variable names are shifted against the channels: rawYResult holds X, rawZResult
-            // holds Y and rawZDataResult holds Z. The arithmetic below pairs them correctly by
-            // position.
-            var rawYResult = await storage.CalculateZoomDataAsync(
+            var rawXResult = await storage.CalculateZoomDataAsync(
                 SensorType.AccelerometerX, startTime, endTime,
                 Math.Min(expectedRawSamples, 5000000));
 
-            var rawZResult = await storage.CalculateZoomDataAsync(
+            var rawYResult = await storage.CalculateZoomDataAsync(
                 SensorType.AccelerometerY, startTime, endTime,
                 Math.Min(expectedRawSamples, 5000000));
 
-            var rawZDataResult = await storage.CalculateZoomDataAsync(
+            var rawZResult = await storage.CalculateZoomDataAsync(
                 SensorType.AccelerometerZ, startTime, endTime,
                 Math.Min(expectedRawSamples, 5000000));
 
@@ -331,7 +328,7 @@ public class WeldDetector
 
             // Only the X channels are tested for presence; Y and Z are used with no count check,
             // and the length trim below covers only X and raw X.
-            if (rawYResult.Data.Count == 0)
+            if (rawXResult.Data.Count == 0)
             {
                 Console.WriteLine("[WELD] No raw accelerometer data found");
                 return (Array.Empty<long>(), Array.Empty<double>(), Array.Empty<double>(), 0);
@@ -343,7 +340,7 @@ public class WeldDetector
                 return (Array.Empty<long>(), Array.Empty<double>(), Array.Empty<double>(), 0);
             }
 
-            timestamps = rawYResult.Data.Timestamps;
+            timestamps = rawXResult.Data.Timestamps;
             n = timestamps.Length;
 
             actualSampleRate = 1.0;
@@ -354,9 +351,9 @@ public class WeldDetector
             }
             Console.WriteLine($"[WELD] Loaded {n} samples at {actualSampleRate:F1} Hz (fallback mode)");
 
-            var rawX = rawYResult.Data.MaxValues;
-            var rawYValues = rawZResult.Data.MaxValues;
-            var rawZValues = rawZDataResult.Data.MaxValues;
+            var rawX = rawXResult.Data.MaxValues;
+            var rawYValues = rawYResult.Data.MaxValues;
+            var rawZValues = rawZResult.Data.MaxValues;
 
             var filteredX = new float[filteredXResult.Data.Count];
             var filteredY = new float[filteredYResult.Data.Count];
