@@ -1195,28 +1195,26 @@ namespace PigViewAnalytics.Core.Storage
                 var currentAnchor = _timingCalibration.Anchors.Last();      // The edge time (t+1)
                 var previousAnchor = _timingCalibration.Anchors[_timingCalibration.Anchors.Count - 2]; // Previous second (t)
                 
-                // The names are swapped: startTicks is the later edge and endTicks is the earlier
-                // one, so startTicks - endTicks is positive.
-                var startTicks = currentAnchor.EdgeTime.Ticks;  // Edge time (after second boundary)
-                var endTicks = previousAnchor.EdgeTime.Ticks;   // Previous second boundary
+                var endTicks = currentAnchor.EdgeTime.Ticks;  // Edge time (after second boundary)
+                var startTicks = previousAnchor.EdgeTime.Ticks;   // Previous second boundary
                 
                 // N packets contain exactly 40*N samples
                 int packetCount = _currentSegmentPacketCount; // This is N - number of packets in the last segment
                 int totalSamples = packetCount * 40; // True sample count
                 // Example: N = 12 gives 480 samples and 479 intervals. The last sample lands
-                // exactly on startTicks and the first lands on endTicks.
+                // exactly on endTicks and the first lands on startTicks.
                 int interpolationSteps = totalSamples - 1;
                 
                 // DEBUG: Show N-based interpolation setup
                 Console.WriteLine($"📐 INTERPOLATING: {packetCount} packets = {totalSamples} samples = {interpolationSteps} intervals");
-                Console.WriteLine($"   Time span: {new DateTime(endTicks):HH:mm:ss.fff} to {new DateTime(startTicks):HH:mm:ss.fff}");
-                Console.WriteLine($"   Duration: {(startTicks - endTicks) / 10000:F3}ms");
+                Console.WriteLine($"   Time span: {new DateTime(startTicks):HH:mm:ss.fff} to {new DateTime(endTicks):HH:mm:ss.fff}");
+                Console.WriteLine($"   Duration: {(endTicks - startTicks) / 10000:F3}ms");
                 
                 // When N is 0 or 1 there are no intervals to divide by, so every sample is pinned
                 // to the edge time.
                 if (interpolationSteps > 0)
                 {
-                    var timeStepTicks = (double)(startTicks - endTicks) / interpolationSteps;
+                    var timeStepTicks = (double)(endTicks - startTicks) / interpolationSteps;
                     Console.WriteLine($"   Time step: {timeStepTicks / 10_000.0:F6}ms per sample");
                     
                     // Current packet position - where in the interpolation sequence this packet falls
@@ -1226,13 +1224,13 @@ namespace PigViewAnalytics.Core.Storage
                     {
                         int sampleIndex = packetPosition + i;
                         
-                        // Sample (interpolationSteps) = startTicks
+                        // Sample (interpolationSteps) = endTicks
                         int timeStepIndex = interpolationSteps - sampleIndex;
                         
                         // Example: 479 intervals over 1 s is about 20877 ticks per step. Packet
                         // index 2 with i = 0 gives sample 80 and step 399, so the timestamp is
-                        // startTicks - 399 * 20877.
-                        timestamps[i] = (long)(startTicks - timeStepIndex * timeStepTicks);
+                        // endTicks - 399 * 20877.
+                        timestamps[i] = (long)(endTicks - timeStepIndex * timeStepTicks);
                     }
                     
                     Console.WriteLine($"   This packet samples: {sampleCount} starting at step {packetPosition}");
@@ -1244,7 +1242,7 @@ namespace PigViewAnalytics.Core.Storage
                     // Single-packet edge case
                     for (int i = 0; i < sampleCount; i++)
                     {
-                        timestamps[i] = startTicks; // All on the boundary
+                        timestamps[i] = endTicks; // All on the boundary
                     }
                 }
             }
@@ -1339,8 +1337,8 @@ namespace PigViewAnalytics.Core.Storage
                 var currentAnchor = _timingCalibration.Anchors.Last();      // The edge time (t+1)
                 var previousAnchor = _timingCalibration.Anchors[_timingCalibration.Anchors.Count - 2]; // Previous second (t)
                 
-                var startTicks = currentAnchor.EdgeTime.Ticks;  // Edge time (after second boundary)
-                var endTicks = previousAnchor.EdgeTime.Ticks;   // Previous second boundary
+                var endTicks = currentAnchor.EdgeTime.Ticks;  // Edge time (after second boundary)
+                var startTicks = previousAnchor.EdgeTime.Ticks;   // Previous second boundary
                 
                 // Medium rate uses 10 samples per packet. Example: N = 12 gives 120 samples and
                 // 119 intervals.
@@ -1349,14 +1347,14 @@ namespace PigViewAnalytics.Core.Storage
                 
                 if (totalSamples > 0)
                 {
-                    var timeStepTicks = (double)(startTicks - endTicks) / totalSamples;
+                    var timeStepTicks = (double)(endTicks - startTicks) / totalSamples;
                     var packetPosition = _packetsSinceLastEdge * 10; // Medium-rate sample index of this packet
                     
                     for (int i = 0; i < sampleCount; i++)
                     {
                         int medRateSampleIndex = packetPosition + i;
                         int medTimeStepIndex = totalSamples - medRateSampleIndex;
-                        timestamps[i] = (long)(startTicks - medTimeStepIndex * timeStepTicks);
+                        timestamps[i] = (long)(endTicks - medTimeStepIndex * timeStepTicks);
                     }
                 }
                 else
@@ -1364,7 +1362,7 @@ namespace PigViewAnalytics.Core.Storage
                     // Single-packet edge case
                     for (int i = 0; i < sampleCount; i++)
                     {
-                        timestamps[i] = startTicks;
+                        timestamps[i] = endTicks;
                     }
                 }
             }
