@@ -119,8 +119,8 @@ namespace PigViewAnalytics.Core.Services
 
                 // The fraction is 32-bit fixed point, e.g. 0x80000000 / 2^32 = 0.5 s. The sum is
                 // in seconds and goes to AddSeconds.
-                double milliseconds = (seconds + fraction / 4_294_967_296.0);
-                var utcTime = NtpEpoch.AddSeconds(milliseconds);
+                double secondsSinceEpoch = seconds + fraction / 4_294_967_296.0;
+                var utcTime = NtpEpoch.AddSeconds(secondsSinceEpoch);
 
                 // Adjust for round-trip delay
                 var roundTrip = receiveTime - sendTime;
