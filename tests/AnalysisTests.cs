@@ -46,7 +46,7 @@ public class AnalysedRun : IAsyncLifetime
 [CollectionDefinition("user settings", DisableParallelization = true)]
 public class UserSettingsCollection : ICollectionFixture<AnalysedRun> { }
 
-/// <summary>Jobs 7 to 11: analysis, report export, AI summaries, speed channel, quality warnings.</summary>
+/// <summary>Analysis, report export, AI summaries, speed channel, quality warnings.</summary>
 [Collection("user settings")]
 public class AnalysisTests
 {

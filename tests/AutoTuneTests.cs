@@ -4,7 +4,7 @@ using PigViewAnalytics.Core.Settings;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 12, the auto-tune building blocks, and the start's auto-tuning loop.</summary>
+/// <summary>The auto-tune building blocks, and the start's auto-tuning loop.</summary>
 [Collection("user settings")]
 public class AutoTuneTests
 {

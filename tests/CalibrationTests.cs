@@ -4,7 +4,7 @@ using static PigViewAnalytics.Tests.TestSupport;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 15: geometry calibration files and their use.</summary>
+/// <summary>Geometry calibration files and their use.</summary>
 [Collection("user settings")]
 public class CalibrationTests
 {

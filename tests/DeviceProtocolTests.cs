@@ -2,7 +2,7 @@ using PigViewAnalytics.Core.DeviceComms;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 18: device packets.</summary>
+/// <summary>Device packets.</summary>
 public class DeviceProtocolTests
 {
     [Fact]

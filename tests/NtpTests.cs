@@ -4,7 +4,7 @@ using PigViewAnalytics.Stubs;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 17: network time, against NTP stand-ins on loopback addresses of this machine.</summary>
+/// <summary>Network time, against NTP stand-ins on loopback addresses of this machine.</summary>
 public class NtpTests
 {
     [Fact]

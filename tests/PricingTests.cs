@@ -2,7 +2,7 @@ using PigViewAnalytics.Core.Services;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 16: price estimate and run id.</summary>
+/// <summary>Price estimate and run id.</summary>
 public class PricingTests
 {
     [Fact]

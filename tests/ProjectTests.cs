@@ -6,7 +6,7 @@ using static PigViewAnalytics.Tests.TestSupport;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Jobs 1 and 2: create, load, save and close a project; import raw logger files.</summary>
+/// <summary>Create, load, save and close a project; import raw logger files.</summary>
 public class ProjectTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using static PigViewAnalytics.Tests.TestSupport;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Jobs 13 and 14: analysis settings, presets and wizard settings; app settings and the API key.</summary>
+/// <summary>Analysis settings, presets and wizard settings; app settings and the API key.</summary>
 [Collection("user settings")]
 public class SettingsTests
 {

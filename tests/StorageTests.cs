@@ -7,7 +7,7 @@ using static PigViewAnalytics.Tests.TestSupport;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Jobs 3 to 6: overview and zoom, trim, integrity and time correction, the .pigdat path.</summary>
+/// <summary>Overview and zoom, trim, integrity and time correction, the .pigdat path.</summary>
 public class StorageTests
 {
     private static readonly DateTime RunEnd = RunStart.AddSeconds(120);

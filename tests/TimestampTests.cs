@@ -4,7 +4,7 @@ using static PigViewAnalytics.Tests.TestSupport;
 
 namespace PigViewAnalytics.Tests;
 
-/// <summary>Job 19: the timestamp file check.</summary>
+/// <summary>The timestamp file check.</summary>
 public class TimestampTests
 {
     private static readonly TimestampAnalyzer Analyzer = new(NullLogger<TimestampAnalyzer>.Instance);
