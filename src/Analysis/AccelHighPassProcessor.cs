@@ -286,14 +286,7 @@ public class AccelHighPassProcessor
         
         // A single ReadAsync call may return fewer bytes than asked, so reads repeat until the
         // buffer is full.
-        int totalRead = 0;
-        while (totalRead < buffer.Length)
-        {
-            int read = await stream.ReadAsync(buffer, totalRead, buffer.Length - totalRead);
-            if (read == 0)
-                throw new EndOfStreamException($"Unexpected end of file: {filePath}");
-            totalRead += read;
-        }
+        await stream.ReadExactlyAsync(buffer);
         // Copies raw bytes into floats in the machine's byte order, matching how
         // WriteBinaryFloatFileAsync stores them.
         Buffer.BlockCopy(buffer, 0, result, 0, buffer.Length);

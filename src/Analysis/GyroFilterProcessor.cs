@@ -308,16 +308,7 @@ namespace PigViewAnalytics.Core.Analysis
 
             await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
             byte[] buffer = new byte[sampleCount * 4];
-            int offset = 0;
-            while (offset < buffer.Length)
-            {
-                int read = await stream.ReadAsync(buffer, offset, buffer.Length - offset);
-                if (read == 0)
-                {
-                    throw new EndOfStreamException($"Unexpected end of file: {filePath}");
-                }
-                offset += read;
-            }
+            await stream.ReadExactlyAsync(buffer);
 
             // The bytes are copied in the platform's native byte order, which must match the order
             // used when the raw files were written.
