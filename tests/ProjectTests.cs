@@ -64,6 +64,32 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task MediumRateChannelLeftOutOfTheBitmapIsNotStored()
+    {
+        // Medium bitmap 0x01: pressure without temperature, though each packet still carries both.
+        var raw = File.ReadAllBytes(ShortRun);
+        raw[38] = 0x01;
+        var path = Path.Combine(TempDir(), "pressure-only.dat");
+        File.WriteAllBytes(path, raw);
+
+        var data = (await ImportAsync(path)).CurrentBinaryProject!.DataDirectory;
+        Assert.Equal(ShortRunPackets * 10, Count(data, "pressure.bin"));
+        Assert.False(File.Exists(Path.Combine(data, "temperature.bin")));
+    }
+
+    [Fact]
+    public async Task ReloadingOrAddingAnImportedFileAgainStoresItsSamplesOnce()
+    {
+        var manager = await ImportAsync(ShortRun);
+        var file = await manager.GetFileDataAsync(ShortRun);
+
+        Assert.Equal(file!.Data.TotalDataPoints, (await manager.ReloadFileAsync(file))!.Data.TotalDataPoints);
+        Assert.Empty(await manager.AddFilesToProjectAsync(new[] { ShortRun }));
+        Assert.Single(manager.CurrentBinaryProject!.SourceFiles);
+        Assert.Equal(ShortRunPackets * 40, Count(manager.CurrentBinaryProject!.DataDirectory, "timestamps.bin", 8));
+    }
+
+    [Fact]
     public async Task ImportResyncsOneByteAtATimeAfterJunk()
     {
         var file = Generate(Path.Combine(TempDir(), "junk.dat"), "--minutes", "2", "--stop-seconds", "10", "--corrupt-after", "100", "--junk", "2");

@@ -86,7 +86,12 @@ public class SettingsTests
         {
             Assert.True(AppSettingsPersistence.Save(new AppSettings { EnableAISummariesByDefault = true }));
             Assert.False(AppSettingsPersistence.HasApiKey());
-            Assert.True(AppSettingsPersistence.SetApiKey("sk-test-1234567890"));
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { Assert.True(AppSettingsPersistence.SetApiKey("sk-test-1234567890")); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("API key included, are stored obfuscated, not encrypted", output.ToString());
 
             Assert.True(AppSettingsPersistence.HasApiKey());
             Assert.Equal("sk-test-1234567890", AppSettingsPersistence.GetApiKey());

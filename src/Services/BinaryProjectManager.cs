@@ -388,7 +388,8 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
         // SIMPLIFIED FIX: Sort files alphabetically for predictable data continuity
         // This ensures PigView files (Pig00000.001 → 00001.001 → 00002.001...) and PigTrax files
         // (00001.PIG → 00002.PIG → 00003.PIG...) process in the correct temporal order
-        var sortedFilePaths = filePaths.OrderBy(path => Path.GetFileName(path)).ToList();
+        // Files already processed are skipped: their samples are stored, and processing appends.
+        var sortedFilePaths = filePaths.Where(path => !_currentProject.ProcessedMetadata.ContainsKey(path)).OrderBy(path => Path.GetFileName(path)).ToList();
         
         _logger.LogInformation("=== MULTI-FILE CONCATENATION PROCESSING ===");
         _logger.LogInformation("Processing {FileCount} files in alphabetical order for data concatenation:", sortedFilePaths.Count);
@@ -419,8 +420,8 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
             };
 
             addedFiles.Add(file);
-            // SourceFiles is appended to without a duplicate check, so adding the same path twice
-            // records it twice.
+            // SourceFiles is appended to without a duplicate check, so a path given twice before it
+            // is processed (twice in one call, or again after a failed import) is recorded twice.
             _currentProject.SourceFiles.Add(filePath);
         }
 
@@ -1324,9 +1325,14 @@ public class BinaryProjectManager : IProjectManager, INotifyPropertyChanged
         if (_currentProject == null || _streamingProcessor == null)
             return null;
 
+        // Processing appends to the stored timeline, so a file that was already processed would
+        // be stored twice; its stored data is returned instead.
+        if (_currentProject.ProcessedMetadata.ContainsKey(file.FilePath))
+            return await GetFileDataAsync(file.FilePath).ConfigureAwait(false);
+
         try
         {
-            // Process the file again to get updated data
+            // Process the file to get its data
             var result = await _streamingProcessor.ProcessFileAsync(file.FilePath, _binaryStorage).ConfigureAwait(false);
 
             // Update the file info

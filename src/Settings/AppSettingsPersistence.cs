@@ -165,11 +165,12 @@ public static class AppSettingsPersistence
                 DataProtectionScope.CurrentUser
             );
         }
-        catch
+        catch (Exception ex)
         {
             // Fallback to simple obfuscation
             // NOTE: This is NOT secure encryption, just basic obfuscation
             // Only used if DPAPI fails unexpectedly
+            Console.WriteLine($"[APPSETTINGS] Warning: data protection is unavailable ({ex.Message}); settings, the API key included, are stored obfuscated, not encrypted");
             return SimpleObfuscate(data);
         }
     }

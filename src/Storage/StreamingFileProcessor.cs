@@ -721,7 +721,9 @@ namespace PigViewAnalytics.Core.Storage
                 mediumRateSampleCount = actualSampleCount;
             }
 
-            if (packet.Temperature != null && sharedMediumRateTimestamps != null)
+            // Each packet carries both temperature and pressure, but a channel that the medium-rate
+            // bitmap leaves out has no buffer and is skipped.
+            if (packet.Temperature != null && sharedMediumRateTimestamps != null && sensorBuffers.ContainsKey(SensorType.Temperature))
             {
                 for (int i = 0; i < packet.Temperature.Length; i++)
                 {
@@ -733,7 +735,7 @@ namespace PigViewAnalytics.Core.Storage
                 _logger.LogDebug("Added {Count} Temperature samples to buffer (unit scaled)", packet.Temperature.Length);
             }
 
-            if (packet.Pressure != null && sharedMediumRateTimestamps != null)
+            if (packet.Pressure != null && sharedMediumRateTimestamps != null && sensorBuffers.ContainsKey(GetPressureSensorType(header)))
             {
                 var pressureSensorType = GetPressureSensorType(header);
                 for (int i = 0; i < packet.Pressure.Length; i++)
